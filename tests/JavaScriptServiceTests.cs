@@ -102,9 +102,12 @@ public class JavaScriptServiceTests
     [Theory]
     [InlineData("''")]
     [InlineData("'  '")]
-    public void NoOutputThrows(string script)
+    [InlineData("var nothing = 1;")]
+    [InlineData("var other = '{}';", "neverSet")]
+    public void NoOutputThrows(string script, string? field = null)
     {
-        var error = Assert.Throws<InvalidOperationException>(() => Service().Evaluate(new Data(), script));
+        var error = Assert.Throws<InvalidOperationException>(() =>
+            field is null ? Service().Evaluate(new Data(), script) : Service().Execute(new Data(), script, field));
         Assert.Equal("JavaScript execution failed or returned no output.", error.Message);
     }
 }
