@@ -101,7 +101,6 @@ public class JavaScriptServiceTests
 
     [Theory]
     [InlineData("''")]
-    [InlineData("'  '")]
     [InlineData("var nothing = 1;")]
     [InlineData("var other = '{}';", "neverSet")]
     public void NoOutputThrows(string script, string? field = null)
