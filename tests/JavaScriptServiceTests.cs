@@ -23,6 +23,15 @@ public class JavaScriptServiceTests
         var service = Service(engine => engine.SetValue("factor", 3));
 
         Assert.Equal(6, service.Evaluate(new Data { Value = 2 }, "JSON.stringify({ Value: JSON.parse(input).Value * factor })").Value);
+
+        // A second unkeyed pair keeps its own Engine; the first pair's configuration stays.
+        var scope = new ServiceCollection().AddLogging()
+            .AddJavaScriptService<Data, Data>(configureEngine: engine => engine.SetValue("factor", 3))
+            .AddJavaScriptService<int, Data>(configureEngine: engine => engine.SetValue("factor", 5))
+            .BuildServiceProvider().CreateScope().ServiceProvider;
+        const string script = "JSON.stringify({ Value: factor })";
+        Assert.Equal(3, scope.GetRequiredService<IJavaScriptService<Data, Data>>().Evaluate(new Data(), script).Value);
+        Assert.Equal(5, scope.GetRequiredService<IJavaScriptService<int, Data>>().Evaluate(1, script).Value);
     }
 
     [Fact]
